@@ -1,0 +1,4 @@
+namespace Talmezo.Connect
+{
+    internal delegate void CanvasImageRequestEventHandler(object sender, CanvasImageRequestEventArgs e);
+}

@@ -1,0 +1,11 @@
+namespace Talmezo.Connect
+{
+    internal enum FilesystemUrlTypes
+    {
+        Unknown,
+        LessonXml,
+        LessonMedia,
+        ShellFile,
+        ApplicationFile
+    }
+}

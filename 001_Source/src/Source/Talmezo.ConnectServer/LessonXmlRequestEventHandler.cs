@@ -1,0 +1,4 @@
+namespace Talmezo.Connect
+{
+    internal delegate void LessonXmlRequestEventHandler(object sender, LessonXmlRequestEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace Talmezo.Connect
+{
+    internal delegate void SelectStoryboardEventHandler(object sender, SelectStoryboardEventArgs e);
+}

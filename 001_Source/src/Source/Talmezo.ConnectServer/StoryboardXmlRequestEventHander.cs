@@ -1,0 +1,4 @@
+namespace Talmezo.Connect
+{
+    internal delegate void StoryboardXmlRequestEventHander(object sender, StoryboardXmlRequestEventArgs e);
+}

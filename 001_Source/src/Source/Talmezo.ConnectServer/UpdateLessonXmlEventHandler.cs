@@ -1,0 +1,4 @@
+namespace Talmezo.Connect
+{
+    internal delegate void UpdateLessonXmlEventHandler(object sender, UpdateLessonXmlEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace Talmezo.Connect
+{
+    internal delegate void UpdateStoryboardXmlEventHandler(object sender, UpdateStoryboardXmlEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace Talmezo.Connect.events
+{
+    internal delegate void SelectPropertyEventHandler(object sender, SelectPropertyEventArgs e);
+}
