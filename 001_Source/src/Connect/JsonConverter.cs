@@ -426,7 +426,7 @@ namespace Talmezo.Connect
 					contentDB.Add("currentmachine", data.ContentDB.CurrentMachine);
 					contentDB.Add("accessrights", data.ContentDB.AccessRights.ToString());
 					contentDB.Add("hasadministratorrights", data.ContentDB.HasAccessRights(DatabaseAccessRights.Administrator));
-					contentDB.Add("hascontenteditrights", data.ContentDB.HasAccessRights(DatabaseAccessRights.ContentEdit));
+					contentDB.Add("hascontenteditrights", data.ContentDB.HasAccessRights(DatabaseAccessRights.ReadWrite));
 					contentDB.Add("sessionid", data.ContentDB.SessionID);
 					contentDB.Add("valid", data.ContentDB.DatabaseValid);
 					contentDB.Add("supportstalk", data.ContentDB.SupportsTalk);

@@ -37,7 +37,7 @@ namespace Talmezo.Connect
                 }
 
                 string localAppsFilename;
-                localAppsFilename = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\impressionconnect.localapps.xml";
+                localAppsFilename = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "impressionconnect.localapps.xml");
                 if(File.Exists(localAppsFilename) == true)
                 {
                     int count;

@@ -106,7 +106,7 @@ namespace Talmezo.Connect
             //  And make sure all this data gets built correctly.
             //
             string application;
-            application = this.Prototype.ApplicationFilename.Replace("/", "\\");
+            application = this.Prototype.ApplicationFilename.Replace('/', Path.DirectorySeparatorChar);
             application = this.Detokenizer.DetokenizeString(application);
 
             if (String.IsNullOrWhiteSpace(application) == false)
@@ -124,6 +124,7 @@ namespace Talmezo.Connect
 
             this.ShellID = System.Guid.NewGuid().ToString("D");
             this.ShellPath = this.Detokenizer.Tokens.GetString(@"%SHELL_SOURCE_PATH%", "");
+            this.ShellFile = this.Prototype.PreviewFilename;
             this.ShellUrl = String.Format(@"http://localhost:{0}/{1}/{2}", data.Port, this.ShellID, System.Uri.EscapeUriString(this.ShellFile));
         }
 

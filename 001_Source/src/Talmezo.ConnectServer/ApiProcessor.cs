@@ -235,11 +235,11 @@ namespace Talmezo.Connect
         {
         foreach (string username in Data.ConnectorDB.GetSuperusers())
           users.Add(new UserInfo(username, "superuser"));
-        foreach (string username in Data.ConnectorDB.GetUsers((SQLContentDatabase)Data.ContentDB, DatabaseAccessRights.Write))
+        foreach (string username in Data.ConnectorDB.GetUsers((SQLContentDatabase)Data.ContentDB, DatabaseAccessRights.Administrator))
           users.Add(new UserInfo(username, "administrator"));
-        foreach (string username in Data.ConnectorDB.GetUsers((SQLContentDatabase)Data.ContentDB, DatabaseAccessRights.Execute))
+        foreach (string username in Data.ConnectorDB.GetUsers((SQLContentDatabase)Data.ContentDB, DatabaseAccessRights.ReadWrite))
           users.Add(new UserInfo(username, "readwrite"));
-        foreach (string username in Data.ConnectorDB.GetUsers((SQLContentDatabase)Data.ContentDB, DatabaseAccessRights.Read))
+        foreach (string username in Data.ConnectorDB.GetUsers((SQLContentDatabase)Data.ContentDB, DatabaseAccessRights.ReadOnly))
           users.Add(new UserInfo(username, "readonly"));
         }
 
@@ -701,7 +701,7 @@ namespace Talmezo.Connect
       if (!Data.ContentDB.Lessons.Exists(lesson.LessonID))
         throw new ResponderException(String.Format("lesson '{0}' not found.", lesson.LessonID), 404);
 
-      if (!Data.ContentDB.Locks.HasSessionLock(lesson.LessonID, LessonLockTypes.WriteLock))
+      if (!Data.ContentDB.Locks.HasSessionLock(lesson.LessonID, LessonLockTypes.EditLesson))
         throw new ResponderException(String.Format("lesson '{0}' does not have a write lock in the current session.", lesson.LessonID), 409);
 
       if (UpdateLessonXml != null)
@@ -732,7 +732,7 @@ namespace Talmezo.Connect
       if (!Data.ContentDB.Lessons.Exists(request.QueryString["lessonid"]))
         throw new ResponderException(String.Format("lesson '{0}' not found.", request.QueryString["lessonid"]), 404);
 
-      if (!Data.ContentDB.Locks.HasSessionLock(request.QueryString["lessonid"], LessonLockTypes.WriteLock))
+      if (!Data.ContentDB.Locks.HasSessionLock(request.QueryString["lessonid"], LessonLockTypes.EditLesson))
         throw new ResponderException(String.Format("lesson '{0}' does not have a write lock in the current session.", request.QueryString["lessonid"]), 409);
 
       if (UpdateStoryboardXml != null)

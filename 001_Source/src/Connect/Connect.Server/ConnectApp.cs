@@ -72,7 +72,7 @@ namespace Talmezo.Connect
       this.ShowIn = (ShowTypes) ppcAppInfo.GetInt("ShowIn", 0);
       this.Caption = ppcAppInfo.GetString("Caption", $"Application {index}");
       this.ApplicationFilename = ppcAppInfo.GetString("ApplicationFilename", "");
-      this.PreviewFilename = ppcAppInfo.GetString("PreviewQuerystring", "");
+      this.PreviewFilename = ppcAppInfo.GetString("PreviewFilename", "");
       this.PreviewQuerystring = ppcAppInfo.GetString("PreviewQuerystring", "");
       this.ApplicationID = ppcAppInfo.GetString("ApplicationID", "");
     }

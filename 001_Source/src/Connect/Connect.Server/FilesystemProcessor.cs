@@ -326,7 +326,7 @@ namespace Talmezo.Connect
       //get the trailing portion, after the media id
       string relativeFilename = this.GetRelativeFilename(Url, urlType);
 			relativeFilename = Uri.UnescapeDataString(relativeFilename ?? "");
-			relativeFilename = relativeFilename.Replace("/", "\\");
+			relativeFilename = relativeFilename.Replace('/', Path.DirectorySeparatorChar);
 
       string baseFullPath = Path.GetFullPath(shellPath);
       string resolvedPath = Path.GetFullPath(Path.Combine(baseFullPath, relativeFilename));
@@ -398,12 +398,12 @@ namespace Talmezo.Connect
         case FilesystemUrlTypes.LessonMedia:
           if (this.IsMediaID(Url.Segments[1])) {
             for (int i = 2; i < Url.Segments.Length; i++) {
-              builder.Append("\\");
+              builder.Append(Path.DirectorySeparatorChar);
               builder.Append(this.IDFromSegment(Url.Segments[i]));
             }
           } else {
             for (int i = 3; i < Url.Segments.Length; i++) {
-              builder.Append("\\");
+              builder.Append(Path.DirectorySeparatorChar);
               builder.Append(this.IDFromSegment(Url.Segments[i]));
             }
           }
@@ -411,7 +411,7 @@ namespace Talmezo.Connect
         case FilesystemUrlTypes.ShellFile:
         case FilesystemUrlTypes.ApplicationFile:
           for (int i = 2; i < Url.Segments.Length; i++) {
-            builder.Append("\\");
+            builder.Append(Path.DirectorySeparatorChar);
             builder.Append(this.IDFromSegment(Url.Segments[i]));
           }
           break;
@@ -421,7 +421,7 @@ namespace Talmezo.Connect
 
       string output = builder.ToString();
 
-      if (output.StartsWith("\\")) {
+      if (output.StartsWith(Path.DirectorySeparatorChar.ToString())) {
         return output.Remove(0, 1);
       } else {
         return output;

@@ -69,7 +69,7 @@ namespace Talmezo.Connect
         if (this.Data.ContentDB == null) {
           return false;
         }
-        return this.Data.ContentDB.Locks.HasSessionLock(this.LessonID, LessonLockTypes.ReadWrite);
+        return this.Data.ContentDB.Locks.HasSessionLock(this.LessonID, LessonLockTypes.EditLesson);
       }
     }
 
@@ -79,7 +79,7 @@ namespace Talmezo.Connect
         if (this.Data.ContentDB == null) {
           return false;
         }
-        return this.Data.ContentDB.Locks.HasSessionLock(this.LessonID, LessonLockTypes.ReadOnly);
+        return this.Data.ContentDB.Locks.HasSessionLock(this.LessonID, LessonLockTypes.ReadLesson);
       }
     }
 

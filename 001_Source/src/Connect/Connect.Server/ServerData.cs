@@ -86,7 +86,7 @@ namespace Talmezo.Connect
         this.ConnectorDB = ((SQLContentDatabase)contentDB).Connector;
       }
 
-      this.Course = contentDB.Course.GetCourseDescription(loadFully: true);
+      this.Course = contentDB.Course.GetCourseDescription(true, true);
 
       this.ProjectProperties = this.Course.ProjectProperties;
 
@@ -97,7 +97,7 @@ namespace Talmezo.Connect
     }
 
     public void UpdateDatabase(ContentDatabase contentDB) {
-      this.Course = contentDB.Course.GetCourseDescription(loadFully: true);
+      this.Course = contentDB.Course.GetCourseDescription(true, true);
       this.ProjectProperties = this.Course.ProjectProperties;
     }
 

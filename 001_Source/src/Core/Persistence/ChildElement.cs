@@ -19,6 +19,14 @@ namespace Talmezo.Persistence
         /// </summary>
         public virtual string ElementType { get; set; }
 
+        /// <summary>
+        /// Identifier of the Child Element (its "ID" property)
+        /// </summary>
+        public virtual string ID
+        {
+            get { return GetString("ID", ""); }
+        }
+
         #endregion
 
         #region "Clone"

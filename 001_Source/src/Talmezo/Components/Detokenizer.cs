@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using Talmezo.Tools;
 
 namespace Talmezo.Components
 {
@@ -570,12 +571,18 @@ namespace Talmezo.Components
                 root = ".";
                 pathname = pathname.Substring(1);
             }
+            else if (pathname.IndexOf(System.IO.Path.DirectorySeparatorChar) == 0) // Local, fully qualified (not Windows)
+            {
+                root = System.IO.Path.DirectorySeparatorChar.ToString();
+                pathname = pathname.Substring(1);
+            }
             pathname = SafePartialPathname(pathname);
             pathname = System.IO.Path.Combine(root, pathname);
 
-            while (pathname.IndexOf(" \\") > -1)
+            string separator = System.IO.Path.DirectorySeparatorChar.ToString();
+            while (pathname.IndexOf(" " + separator) > -1)
             {
-                pathname = pathname.Replace(" \\", @"\");
+                pathname = pathname.Replace(" " + separator, separator);
             }
             return pathname.TrimEnd();
         }
@@ -587,7 +594,8 @@ namespace Talmezo.Components
         /// <returns>A safe reworking of the path name argument, if possible</returns>
         protected string SafePartialPathname(string pathname)
         {
-            pathname = pathname.Replace("/", @"\"); // Another format.
+            string separator = System.IO.Path.DirectorySeparatorChar.ToString();
+            pathname = pathname.Replace("/", @"\").Replace(@"\", separator); // Another format.
             pathname = pathname.Replace(":", "");
             pathname = pathname.Replace("*", "");
             pathname = pathname.Replace("?", "");
@@ -596,13 +604,13 @@ namespace Talmezo.Components
             pathname = pathname.Replace("|", "");
             pathname = pathname.Replace("\"", "");
 
-            while (pathname.IndexOf(@"\") == 0) // Remove leading '\' combos.
+            while (pathname.IndexOf(separator) == 0) // Remove leading '\' combos.
             {
                 pathname = pathname.Substring(1);
             }
-            while (pathname.Contains(@"\\"))
+            while (pathname.Contains(separator + separator))
             {
-                pathname = pathname.Replace(@"\\", @"\");
+                pathname = pathname.Replace(separator + separator, separator);
             }
             return pathname;
         }

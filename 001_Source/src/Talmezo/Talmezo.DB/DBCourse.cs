@@ -104,7 +104,7 @@ namespace Talmezo.DB
 			// A new lesson is a lesson that doesn't already exist in this course.
 			var existingLDs = GetDescriptions(false);
 			var newLDs = new LessonDescriptionCollection();
-			foreach(var ld in descriptions)
+			foreach(LessonDescription ld in descriptions)
 			{
 				if(!existingLDs.Contains(ld.LessonID))
 					newLDs.Add(ld);
@@ -118,7 +118,7 @@ namespace Talmezo.DB
 			using (var tx = dbc.Connection.BeginTransaction())
 			using (var cmd = new OleDbCommand(cmdString, dbc.Connection, tx))
 			{
-				foreach (var ld in newLDs)
+				foreach (LessonDescription ld in newLDs)
 				{
 					cmd.Parameters.Clear();
 					cmd.Parameters.Add("@lessonID", OleDbType.VarWChar, 50).Value = ld.LessonID;
@@ -157,7 +157,7 @@ namespace Talmezo.DB
 			// A new lesson is a lesson that doesn't already exist in this course.
 			var existingLDs = GetDescriptions(false);
 			var newLDs = new LessonDescriptionCollection();
-			foreach (var ld in descriptions)
+			foreach (LessonDescription ld in descriptions)
 			{
 				if (!existingLDs.Contains(ld.LessonID))
 					newLDs.Add(ld);
@@ -171,7 +171,7 @@ namespace Talmezo.DB
 			using (var tx = dbc.Connection.BeginTransaction())
 			using (var cmd = new OleDbCommand(cmdString, dbc.Connection, tx))
 			{
-				foreach (var ld in newLDs)
+				foreach (LessonDescription ld in newLDs)
 				{
 					cmd.Parameters.Clear();
 					cmd.Parameters.Add("@lessonID", OleDbType.VarWChar, 50).Value = ld.LessonID;
@@ -213,7 +213,7 @@ namespace Talmezo.DB
 			// A lesson is updated if it already exists in this course.
 			var existingLDs = GetDescriptions(true);
 			var updateLDs = new LessonDescriptionCollection();
-			foreach(var ld in descriptions)
+			foreach(LessonDescription ld in descriptions)
 			{
 				if(existingLDs.Contains(ld.LessonID))
 					updateLDs.Add(ld);
@@ -227,7 +227,7 @@ namespace Talmezo.DB
 			using (var tx = dbc.Connection.BeginTransaction())
 			using (var cmd = new OleDbCommand(cmdString, dbc.Connection, tx))
 			{
-				foreach (var ld in updateLDs)
+				foreach (LessonDescription ld in updateLDs)
 				{
 					cmd.Parameters.Clear();
 					cmd.Parameters.Add("@lessonTitle", OleDbType.VarWChar, 255).Value = ld.Title;
@@ -258,7 +258,7 @@ namespace Talmezo.DB
 			// A lesson is to be deleted if it doesn't already exist in the course map.
 			var existingLDs = GetDescriptions(true);
 			var deleteLDs = new LessonDescriptionCollection();
-			foreach(var ld in existingLDs)
+			foreach(LessonDescription ld in existingLDs)
 			{
 				if(map.Contains(ld) == false)
 					deleteLDs.Add(ld);
@@ -272,7 +272,7 @@ namespace Talmezo.DB
 			using (var tx = dbc.Connection.BeginTransaction())
 			using (var cmd = new OleDbCommand(cmdString, dbc.Connection, tx))
 			{
-				foreach (var ld in deleteLDs)
+				foreach (LessonDescription ld in deleteLDs)
 				{
 					cmd.Parameters.Clear();
 					cmd.Parameters.Add("@lessonID", OleDbType.VarWChar, 50).Value = ld.LessonID;

@@ -188,7 +188,7 @@ namespace Talmezo.DB
 
         public DBMilestone Add(string lessonID, PersistedPropertiesCollection milestoneProperties)
         {
-            return Add(Database.Lessons.GetDataXML(lessonID),milestoneProperties);
+            return Add(Database.Lessons.GetLesson(lessonID), milestoneProperties);
         }
 
         public DBMilestone Add(string lessonID, string notes)
@@ -196,7 +196,7 @@ namespace Talmezo.DB
             PersistedPropertiesCollection properties = new PersistedPropertiesCollection("properties");
             properties.SetString("Notes", notes);
 
-            return Add(Database.Lessons.GetDataXML(lessonID), properties);
+            return Add(Database.Lessons.GetLesson(lessonID), properties);
         }
 
 

@@ -1,0 +1,8 @@
+using System;
+
+namespace Talmezo.Persistence
+{
+    internal class LessonMapControllerEventArgs : EventArgs
+    {
+    }
+}
