@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("ConnectAPI")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+27ca3d0c5caa5a85275de6421179079149a3242b")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+ee08203cec2b3abb9a9e0f8b8f58b3011908a215")]
 [assembly: System.Reflection.AssemblyProductAttribute("ConnectAPI")]
 [assembly: System.Reflection.AssemblyTitleAttribute("ConnectAPI")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]

@@ -86,9 +86,11 @@ namespace Talmezo.Connect
         this.ConnectorDB = ((SQLContentDatabase)contentDB).Connector;
       }
 
-      this.Course = contentDB.Course.GetCourseDescription(true, true);
+      if (contentDB != null && contentDB.DatabaseValid) {
+        this.Course = contentDB.Course.GetCourseDescription(true, true);
 
-      this.ProjectProperties = this.Course.ProjectProperties;
+        this.ProjectProperties = this.Course.ProjectProperties;
+      }
 
       this.Applications = new AppDictionary(this.ProjectProperties);
       this.RunningApplications = new InstanceDictionary();

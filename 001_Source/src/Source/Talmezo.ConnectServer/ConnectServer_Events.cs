@@ -37,5 +37,14 @@ namespace Talmezo.Connect
         /// </summary>
         /// <param name="SBID">The ID of the storyboard to select</param>
         void SelectStoryboard(string SBID);
+
+        /// <summary>
+        /// Callback to retrieve the path of an image of a storyboard's canvas
+        /// </summary>
+        /// <param name="LessonID">The ID of the lesson holding the storyboard</param>
+        /// <param name="SBID">The ID of the storyboard</param>
+        /// <param name="Scale">The scale of the image</param>
+        /// <param name="ImagePath">The path of the image file</param>
+        void CanvasImageRequest(string LessonID, string SBID, int Scale, ref string ImagePath);
     }
 }
