@@ -63,7 +63,7 @@ namespace Talmezo.Components.AssetPicker
 
 			rootDirectory = mediaRoot;
 
-			Win32WindowHandle owner = new Win32WindowHandle( hWndOwner );
+			Win32WindowHandle owner = ( hWndOwner == 0 ) ? null : new Win32WindowHandle( hWndOwner );
 
 			if( ofd.ShowDialog( owner ) != DialogResult.OK )
 				return filename;
@@ -170,7 +170,7 @@ namespace Talmezo.Components.AssetPicker
 			deselected = false;
 
 			// move the dialog's owner off the host application's window
-			Win32WindowHandle max = new Win32WindowHandle( hWndOwner );
+			Win32WindowHandle max = ( hWndOwner == 0 ) ? null : new Win32WindowHandle( hWndOwner );
 
 			ownerForm = new IFileOpenOwner();
 			ownerForm.hWndOwner = hWndOwner;
