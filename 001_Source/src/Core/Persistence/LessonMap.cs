@@ -91,7 +91,9 @@ namespace Talmezo.Persistence
 
         public virtual object Clone()
         {
-            return FromXml(MapRoot);
+            LessonMap clone = FromXml(MapRoot);
+            clone.Name = Name;
+            return clone;
         }
 
         /// <summary>
