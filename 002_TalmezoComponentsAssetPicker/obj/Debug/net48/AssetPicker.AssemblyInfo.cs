@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("Talmezo.Components.AssetPicker")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+ffe193cfacf5fe8517073fa2618b139ae7e3dc07")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+3d809d9d2c7afb436bb935b1b7368a854ac9375c")]
 [assembly: System.Reflection.AssemblyProductAttribute("Talmezo.Components.AssetPicker")]
 [assembly: System.Reflection.AssemblyTitleAttribute("Talmezo.Components.AssetPicker")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
