@@ -38,24 +38,10 @@ namespace Talmezo.Tests
             Assert.False(new MDBContentDatabase(Path.Combine(test.Folder, "missing.mdb")).DatabaseValid);
         }
 
-        /// <summary>
-        /// A server folder holding a connector catalog and a content catalog "cat1" titled "Catalog One"; users: boss (superuser),
-        /// ann (Administrator), rob (ReadWrite), rita (ReadOnly), nobody (no rights row).
-        /// </summary>
-        private SQLConnectorDatabase Connector()
-        {
-            TestDatabase.CreateFromSchema(Support.GetSQLServerConnectionString(test.Folder, "cat1", "u", "p"), Path.Combine(test.Folder, "cat1.db"), "content.sql");
-            TestDatabase.CreateFromSchema(Support.GetSQLServerConnectionString(test.Folder, "connector", "u", "p"), Path.Combine(test.Folder, "connector.db"), "connector.sql",
-                "INSERT INTO talmezoDBList (dbCatalogName, username, password, dbTitle) VALUES ('cat1', 'cu', 'cp', 'Catalog One');" +
-                "INSERT INTO talmezoDBUsers (username, superUser) VALUES ('boss', 1), ('ann', 0), ('rob', 0), ('rita', 0), ('nobody', 0);" +
-                "INSERT INTO talmezoDBUserRights (userID, dbID, rights) VALUES (2, 1, 1), (3, 1, 0), (4, 1, 2);");
-            return new SQLConnectorDatabase(test.Folder, "connector", "user", "password");
-        }
-
         [Fact]
         public void SqlDatabaseTakesTitleAndRightsFromTheConnector()
         {
-            SQLConnectorDatabase connector = Connector();
+            SQLConnectorDatabase connector = test.CreateConnector();
             Assert.True(connector.DatabaseValid);
 
             var db = new SQLContentDatabase(connector, "cat1", "rob", "machine");

@@ -29,6 +29,20 @@ namespace Talmezo.Tests
         }
 
         /// <summary>
+        /// A server folder holding a connector catalog and a content catalog "cat1" titled "Catalog One"; users: boss (superuser),
+        /// ann (Administrator), rob (ReadWrite), rita (ReadOnly), nobody (no rights row).
+        /// </summary>
+        public SQLConnectorDatabase CreateConnector()
+        {
+            TestDatabase.CreateFromSchema(Support.GetSQLServerConnectionString(Folder, "cat1", "u", "p"), Path.Combine(Folder, "cat1.db"), "content.sql");
+            TestDatabase.CreateFromSchema(Support.GetSQLServerConnectionString(Folder, "connector", "u", "p"), Path.Combine(Folder, "connector.db"), "connector.sql",
+                "INSERT INTO talmezoDBList (dbCatalogName, username, password, dbTitle) VALUES ('cat1', 'cu', 'cp', 'Catalog One');" +
+                "INSERT INTO talmezoDBUsers (username, superUser) VALUES ('boss', 1), ('ann', 0), ('rob', 0), ('rita', 0), ('nobody', 0);" +
+                "INSERT INTO talmezoDBUserRights (userID, dbID, rights) VALUES (2, 1, 1), (3, 1, 0), (4, 1, 2);");
+            return new SQLConnectorDatabase(Folder, "connector", "user", "password");
+        }
+
+        /// <summary>
         /// Makes the SQLite file standing for a database and runs the schema file on it.
         /// </summary>
         public static void CreateFromSchema(string connectionString, string file, string schema, string extraSql = "")

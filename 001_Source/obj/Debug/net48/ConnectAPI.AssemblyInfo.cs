@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("ConnectAPI")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+3d809d9d2c7afb436bb935b1b7368a854ac9375c")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+529e3f629f0d3c2495f39a8a06d987378b00d49a")]
 [assembly: System.Reflection.AssemblyProductAttribute("ConnectAPI")]
 [assembly: System.Reflection.AssemblyTitleAttribute("ConnectAPI")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
