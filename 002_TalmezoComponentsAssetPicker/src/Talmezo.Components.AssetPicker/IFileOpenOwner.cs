@@ -1,6 +1,7 @@
 #region Using Directives
 
 using System;
+using System.Linq;
 using System.Windows.Forms;
 
 using Microsoft.WindowsAPICodePack.Dialogs;
@@ -34,21 +35,20 @@ namespace Talmezo.Components.AssetPicker
 			if( ofd == null )
 				return;
 
-			// closing the owner (as "Clear Selection" does) closes the dialog too
-			if( Owner != null )
-				Owner.FormClosed += OnOwnerClosed;
-
 			DialogResult = ( ofd.ShowDialog( Handle ) == CommonFileDialogResult.Ok ) ? DialogResult.OK : DialogResult.Cancel;
-
-			if( Owner != null )
-				Owner.FormClosed -= OnOwnerClosed;
 		}
 
-		private void OnOwnerClosed( object sender, FormClosedEventArgs e )
+		protected override void WndProc( ref Message m )
 		{
-			foreach( Form owned in OwnedForms )
-				owned.Close();
-			DialogResult = DialogResult.Cancel;
+			// closing this form (as "Clear Selection" closes the owner) closes the forms it owns, the dialog among them, as Windows does
+			const int WM_CLOSE = 0x0010;
+			if( m.Msg == WM_CLOSE )
+			{
+				foreach( Form owned in Application.OpenForms.Cast<Form>().Where( form => form.Owner == this ).ToArray() )
+					owned.Close();
+			}
+
+			base.WndProc( ref m );
 		}
 	}
 }
