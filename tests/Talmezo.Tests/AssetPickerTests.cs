@@ -135,6 +135,26 @@ namespace Talmezo.Tests
             Assert.Equal(new[] { "No Media Path", "No Media Path" }, messages);
         }
 
+        private static IEnumerable<Control> Descendants(Control parent)
+        {
+            return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+        }
+
+        [Fact]
+        public void TheClassicDialogPicksUnderTheRootToo()
+        {
+            Func<bool> pick = () =>
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().FullName.Contains("CommonDialog"));
+                if (dialog == null) return false;
+                Control[] controls = Descendants(dialog).ToArray();
+                controls.OfType<ComboBox>().Last(c => c.GetType() == typeof(ComboBox)).Text = Path.Combine(root, "sub", "a.png");
+                dialog.BeginInvoke(new Action(controls.OfType<Button>().First(b => b.Text == "Open").PerformClick));
+                return true;
+            };
+            Assert.Equal("sub/a.png", Run(() => new OpenFileDialogPicker().SelectAsset("Pick an asset", root, "Images|*.png", true, "", 0), pick));
+        }
+
         [Fact]
         public void MediaPathRulesIgnoreCaseAndSlashStyle()
         {

@@ -27,8 +27,7 @@ namespace Talmezo.Tests
 
                 var server = new ConnectServer();
                 server.StartServer(port);
-                Task<string> subscriber = Task.Run(() => new WebClient().DownloadString($"http://localhost:{port}/subscribe?client=1"));
-                Thread.Sleep(500);
+                Task<string> subscriber = ServerTests.Subscribe(server, "/subscribe?client=1");
                 server.LessonUpdated("lesson-1");
                 string notification = subscriber.Result;
                 server.StopServer();

@@ -207,19 +207,21 @@ namespace Talmezo.Tests
             Assert.Equal("sb2", server.ActiveSBID);
         }
 
+        /// <summary> Requests the path on a task and returns once the server holds it as a subscriber. </summary>
+        internal static Task<string> Subscribe(ConnectServer server, string path)
+        {
+            var held = (System.Collections.IDictionary)typeof(SubscriberDictionary)
+                .GetField("subscribers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(server.subscribers);
+            int before = held.Count;
+            Task<string> task = Task.Run(() => new WebClient().DownloadString($"http://localhost:{server.Port}{path}"));
+            for (int i = 0; i < 200 && held.Count == before; i++) System.Threading.Thread.Sleep(50);
+            Assert.Equal(before + 1, held.Count);
+            return task;
+        }
+
         private Task<string> Subscribe(string path)
         {
-            var request = (HttpWebRequest)WebRequest.Create($"http://localhost:{server.Port}{path}");
-            request.Timeout = 20000;
-            Task<string> task = Task.Run(() =>
-            {
-                using (var response = request.GetResponse())
-                using (var reader = new StreamReader(response.GetResponseStream()))
-                    return reader.ReadToEnd();
-            });
-            System.Threading.Thread.Sleep(500);
-            Assert.False(task.IsCompleted);
-            return task;
+            return Subscribe(server, path);
         }
 
         [Fact]
