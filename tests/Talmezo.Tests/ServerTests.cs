@@ -268,6 +268,7 @@ namespace Talmezo.Tests
             Assert.Equal("app page", Http("/app1/index.html").Body);
             Assert.Equal("shell page", Http($"/{instance.ShellID}/sub/preview.html").Body);
             Assert.Contains($"lessonid=\"{L}\"", Http($"/{instance.ShellID}/{L}").Body);
+            Assert.Equal("hello", Http($"/{instance.ShellID}/media-{L}/sub/a.txt").Body);
 
             Assert.Equal(200, Http($"/closeapplication?instanceid={instance.InstanceID}").Status);
             Assert.Equal(404, Http($"/getapplicationinfo?instanceid={instance.InstanceID}").Status);
