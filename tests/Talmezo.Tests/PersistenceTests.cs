@@ -119,7 +119,8 @@ namespace Talmezo.Tests
             props.SetInt("number", 7);
             props.SetString("text", "seven");
 
-            Assert.Equal("fallback", props.GetString("number", "fallback"));
+            Assert.Equal("7", props.GetString("number", "fallback"));
+            Assert.Equal("fallback", props.GetString("missing", "fallback"));
             Assert.Equal(-1, props.GetInt("text", -1));
             Assert.Equal(-1, props.GetInt("missing", -1));
             Assert.True(props.GetBoolean("missing", true));

@@ -311,6 +311,7 @@ namespace Talmezo.Tests
             Assert.Equal(Path.Combine(test.Folder, "media"), (string)info["mediapath"]);
             Assert.False((bool)info["haswritelock"]);
             Assert.Equal("Intro", (string)info["tokens"]["%LESSON_TITLE%"]);
+            Assert.Equal("1", (string)info["tokens"]["%LESSON_TYPE%"]);
         }
 
         [Fact]

@@ -67,7 +67,7 @@ namespace Talmezo.Persistence
             return (value is T) ? (T)value : defaultValue;
         }
 
-        public virtual string GetString(string name, string defaultValue) { return GetTyped(name, defaultValue); }
+        public virtual string GetString(string name, string defaultValue) { object value = GetValue(name); return (value is string || value is int) ? value.ToString() : defaultValue; }
         public virtual int GetInt(string name, int defaultValue) { return GetTyped(name, defaultValue); }
         public virtual bool GetBoolean(string name, bool defaultValue) { return GetTyped(name, defaultValue); }
         public virtual AssetData GetAsset(string name, AssetData defaultValue) { return GetTyped(name, defaultValue); }
