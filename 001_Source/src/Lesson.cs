@@ -173,6 +173,7 @@ namespace Talmezo.Persistence
             Lesson result = new Lesson(Title, Identifier, lessonID, documentID, false)
             {
                 props = (PersistedPropertiesCollection)props.Clone(),
+                Classification = Classification,
                 Maps = Maps.Clone(deep),
                 Storyboards = Storyboards.Clone(deep)
             };

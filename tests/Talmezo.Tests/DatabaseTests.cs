@@ -35,7 +35,11 @@ namespace Talmezo.Tests
             Assert.True(new MDBContentDatabase(talkless).DatabaseValid);
             Assert.False(new MDBContentDatabase(talkless).SupportsTalk);
 
-            Assert.False(new MDBContentDatabase(Path.Combine(test.Folder, "missing.mdb")).DatabaseValid);
+            var missing = new MDBContentDatabase(Path.Combine(test.Folder, "missing.mdb"));
+            bool? completed = null;
+            missing.ValidationComplete += (sender, e) => completed = e.Success;
+            Assert.False(missing.DatabaseValid);
+            Assert.False(completed);
         }
 
         [Fact]
@@ -110,6 +114,11 @@ namespace Talmezo.Tests
             Assert.Equal("A", read.NextLinearOf("B"));
             Assert.Equal("A", read.ParentOf("A1"));
             Assert.Equal(new[] { "B", "A", "A1" }, db.Course.GetCourseDescription(false, false).LessonDescriptions.ToLessonIDArray(read));
+
+            CourseDescription course = db.Course.GetCourseDescription(false, true);
+            course.LessonDescriptions["A"].Properties.SetString("Meta_Keywords", "a;b");
+            db.Course.SaveCourseDescription(course, SaveCourseDescriptionFlags.UpdateExistingDescriptions | SaveCourseDescriptionFlags.SaveLessonProperties);
+            Assert.Equal("a;b", db.Lessons.GetDescription("A").Properties.GetString("Meta_Keywords", ""));
 
             Assert.False(db.Course.HasProjectProperties());
             var props = new PersistedPropertiesCollection("properties");

@@ -95,6 +95,7 @@ namespace Talmezo.Tests
         public void DuplicateGivesNewIdsAndRewritesReferences()
         {
             Lesson lesson = RichLesson();
+            lesson.Classification = "Internal";
             Lesson copy = lesson.Duplicate();
 
             Assert.NotEqual(lesson.LessonID, copy.LessonID);
@@ -107,6 +108,7 @@ namespace Talmezo.Tests
             Assert.Equal(newSb3, first.Children[0].GetLocation("target", null).StartPoint);
             Assert.Equal(copy.Storyboards.ToSBIDArray(copy.Maps.DefaultMap).Length, copy.Maps.DefaultMap.ToArray(copy.Storyboards).Length);
             Assert.True(copy.Maps[1].Contains(newSb3));
+            Assert.Contains("classification=\"Internal\"", copy.ToXmlString(true));
 
             // the original is left as it was
             Assert.Equal("sb2", lesson.Storyboards["sb1"].Properties.GetLocation("location", null).StartPoint);

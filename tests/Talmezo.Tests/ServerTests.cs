@@ -104,10 +104,11 @@ namespace Talmezo.Tests
             public JObject Json { get { return JObject.Parse(Body); } }
         }
 
-        private Reply Http(string path, string post = null, string method = null, long rangeFrom = -1, long rangeTo = -1)
+        private Reply Http(string path, string post = null, string method = null, long rangeFrom = -1, long rangeTo = -1, string referer = null)
         {
             var request = (HttpWebRequest)WebRequest.Create($"http://localhost:{server.Port}{path}");
             request.Method = method ?? (post == null ? "GET" : "POST");
+            request.Referer = referer;
             if (rangeFrom >= 0) request.AddRange(rangeFrom, rangeTo);
             if (post != null)
             {
@@ -139,6 +140,7 @@ namespace Talmezo.Tests
             Assert.True(Guid.TryParse(Http("/newguid").Body, out Guid _));
             Assert.StartsWith("\"" + DateTime.Now.Year, Http("/getdate").Body);
             Assert.Contains("filename=\"" + test.ContentFile + "\"", Http("/getdbinfo").Body);
+            Assert.Contains("dbType=\"mdb\"", Http("/getdbinfo", referer: $"http://localhost:{server.Port}/").Body);
             Assert.Equal("tester", (string)Http("/getusers").Json["users"][0]["username"]);
             Assert.Equal(404, Http("/nothing/here").Status);
 
@@ -177,6 +179,7 @@ namespace Talmezo.Tests
             Assert.Equal("readwrite", users["rob"]);
             Assert.Equal("readonly", users["rita"]);
             Assert.Contains("contentCatalog=\"cat1\"", Http("/getdbinfo").Body);
+            Assert.DoesNotContain("connectorPassword", Http("/getdbinfo").Body);
         }
 
         [Fact]
@@ -186,6 +189,14 @@ namespace Talmezo.Tests
             Assert.DoesNotContain("LATER", Http($"/getlessoninfo?lessonid={L}").Body);
             server.ReloadDatabase();
             Assert.Contains("title=\"Later\"", Http("/getcoursedescription").Body);
+
+            string otherFile = Path.Combine(test.Folder, "other.mdb");
+            TestDatabase.CreateFromSchema(Support.GetMDBConnectionString(otherFile), otherFile, "content.sql");
+            var other = new MDBContentDatabase(otherFile, "tester", "machine");
+            Lesson otherLesson = TestDatabase.NewLesson("Other", "OTHER");
+            other.Lessons.Add(otherLesson);
+            server.data.UpdateDatabase(other);
+            Assert.Contains("title=\"Other\"", Http($"/getlesson?lessonid={otherLesson.LessonID}").Body);
         }
 
         [Fact]

@@ -69,8 +69,15 @@ namespace Talmezo.Connect
             {
                 ConnectDiagnostics.Record("response_write_failed", "", this.SubscriberID, -1, 0,
                     ex.GetType().Name);
-                this.Response.StatusCode = 500;
-                this.Response.StatusDescription = ServerData.StripControlChars(String.Format("An exception occurred. {0}", ex.Message));
+                try
+                {
+                    this.Response.StatusCode = 500;
+                    this.Response.StatusDescription = ServerData.StripControlChars(String.Format("An exception occurred. {0}", ex.Message));
+                }
+                catch (InvalidOperationException)
+                {
+                    //  The headers were already sent: the status can no longer change.
+                }
             }
             finally
             {

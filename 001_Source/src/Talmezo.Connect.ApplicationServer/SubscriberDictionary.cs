@@ -181,7 +181,6 @@ namespace Talmezo.Connect
                 catch (Exception ex)
                 {
                     ConnectDiagnostics.Record("notify_failed", this.DiagnosticId, pair.Key, currentSubscribers.Count, 0, ex.GetType().Name);
-                    throw;
                 }
 
                 ConnectDiagnostics.Record("response_closed", this.DiagnosticId, pair.Key, -1, 0, "");

@@ -315,8 +315,6 @@ namespace Talmezo.Connect
         node.SetAttribute("dbId", contentDB.DBId.ToString());
         node.SetAttribute("connectorDataSource", contentDB.Connector.ConnectorDataSource);
         node.SetAttribute("connectorCatalog", contentDB.Connector.ConnectorCatalog);
-        node.SetAttribute("connectorUsername", contentDB.Connector.ConnectorUsername);
-        node.SetAttribute("connectorPassword", contentDB.Connector.ConnectorPassword);
         node.SetAttribute("contentCatalog", contentDB.ContentCatalog);
         }
 

@@ -104,9 +104,9 @@ namespace Talmezo.Connect
       if (data == null) {
         return "";
       }
-      if (data.RunningApplications.ContainsKey(IDFromSegment(this.Url.Segments[1]))) {
+      if (this.Url.Segments.Length > 1 && data.RunningApplications.ContainsKey(IDFromSegment(this.Url.Segments[1]))) {
         return IDFromSegment(this.Url.Segments[1]);
-      } else if (this.UrlReferrer != null && data.RunningApplications.ContainsKey(IDFromSegment(this.UrlReferrer.Segments[1]))) {
+      } else if (this.UrlReferrer != null && this.UrlReferrer.Segments.Length > 1 && data.RunningApplications.ContainsKey(IDFromSegment(this.UrlReferrer.Segments[1]))) {
         return IDFromSegment(this.UrlReferrer.Segments[1]);
       }
 

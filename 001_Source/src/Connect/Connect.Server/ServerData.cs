@@ -99,6 +99,7 @@ namespace Talmezo.Connect
     }
 
     public void UpdateDatabase(ContentDatabase contentDB) {
+      this.ContentDB = contentDB;
       this.Course = contentDB.Course.GetCourseDescription(true, true);
       this.ProjectProperties = this.Course.ProjectProperties;
     }

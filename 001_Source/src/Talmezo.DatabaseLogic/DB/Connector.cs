@@ -241,9 +241,11 @@ namespace Talmezo.DB
             {
                 DatabaseValidated = true;
                 databaseValid = false;
-                if (!ValidateConnection()) return false;
-                if (!ValidateStructure()) return false;
-                if (!ValidatePermissions()) return false;
+                if (!ValidateConnection() || !ValidateStructure() || !ValidatePermissions())
+                {
+                    if (ValidationComplete != null) ValidationComplete(this, new ValidationCompleteEventArgs(databaseValid, validationCancelled));
+                    return false;
+                }
 
                 databaseValid = true;
             }

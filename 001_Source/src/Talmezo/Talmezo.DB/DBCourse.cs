@@ -235,7 +235,7 @@ namespace Talmezo.DB
 					cmd.Parameters.Add("@lessonType", OleDbType.Integer).Value = (int)ld.LessonType;
 
 					if(includeProperties)
-						cmd.Parameters.Add("@lessonProperties", OleDbType.LongVarWChar).Value = String.Empty;
+						cmd.Parameters.Add("@lessonProperties", OleDbType.LongVarWChar).Value = ld.Properties.ToXmlString(true);
 
 					cmd.Parameters.Add("@lessonID", OleDbType.VarWChar, 50).Value = ld.LessonID;
 
