@@ -180,6 +180,9 @@ namespace Talmezo.Tests
             Assert.Equal("readonly", users["rita"]);
             Assert.Contains("contentCatalog=\"cat1\"", Http("/getdbinfo").Body);
             Assert.DoesNotContain("connectorPassword", Http("/getdbinfo").Body);
+
+            server.data.UpdateDatabase(db);
+            Assert.Equal("tester", (string)Http("/getusers").Json["users"].Single()["username"]);
         }
 
         [Fact]

@@ -100,6 +100,7 @@ namespace Talmezo.Connect
 
     public void UpdateDatabase(ContentDatabase contentDB) {
       this.ContentDB = contentDB;
+      this.ConnectorDB = contentDB is SQLContentDatabase ? ((SQLContentDatabase)contentDB).Connector : null;
       this.Course = contentDB.Course.GetCourseDescription(true, true);
       this.ProjectProperties = this.Course.ProjectProperties;
     }
