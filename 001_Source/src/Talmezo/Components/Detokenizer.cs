@@ -52,7 +52,7 @@ namespace Talmezo.Components
 
             try
             {
-                InitializeMetadataTokens(contentDB.Lessons.GetLesson(lessonID) as Talmezo.Persistence.Lesson);
+                InitializeMetadataTokens(contentDB.Lessons.GetLesson(lessonID));
             }
             catch
             {
@@ -311,7 +311,7 @@ namespace Talmezo.Components
             if (contentDB is Talmezo.DB.MDBContentDatabase)
             {
                 Tokens.SetString("%MDB_PATH%", (contentDB as Talmezo.DB.MDBContentDatabase).DirectoryName, Talmezo.Persistence.EncodingTypes.None);
-                Tokens.SetString("%DATABASE_CATALOG%", (contentDB as Talmezo.DB.MDBContentDatabase).Title, Talmezo.Persistence.EncodingTypes.None);
+                Tokens.SetString("%DATABASE_CATALOG%", contentDB.Title, Talmezo.Persistence.EncodingTypes.None);
             }
             else if (contentDB is Talmezo.DB.SQLContentDatabase)
             {

@@ -1157,22 +1157,22 @@ namespace Talmezo.Components
 			}
 			else if(value is bool)
 			{
-				return Convert.ToBoolean(fieldType == CommandFieldTypes.BooleanValue);
+				return fieldType == CommandFieldTypes.BooleanValue;
 			}
 			else if(value is ColorData)
 			{
-				return Convert.ToBoolean(fieldType == CommandFieldTypes.Color);
+				return fieldType == CommandFieldTypes.Color;
 			}
 			else if(value is int ||
 				value is double ||
 				value is float ||
 			    value is uint)
 			{
-				return Convert.ToBoolean(fieldType == CommandFieldTypes.Number);
+				return fieldType == CommandFieldTypes.Number;
 			}
 			else if(value is FontData)
 			{
-				return Convert.ToBoolean(fieldType == CommandFieldTypes.Font);
+				return fieldType == CommandFieldTypes.Font;
 			}
 			else if(value is LocationData)
 			{

@@ -152,22 +152,22 @@ namespace Talmezo.Components
 
         protected static bool ShouldUseEncodingValues(XmlOutputFlags flags)
         {
-            return Convert.ToBoolean((flags & XmlOutputFlags.DontEncodeProperties) == 0);
+            return (flags & XmlOutputFlags.DontEncodeProperties) == 0;
         }
 
         protected static bool ShouldPrettyPrint(XmlOutputFlags flags)
         {
-            return Convert.ToBoolean((flags & XmlOutputFlags.Prettyprint) != 0);
+            return (flags & XmlOutputFlags.Prettyprint) != 0;
         }
 
         protected static bool ShouldIncludeProcessingInstructions(XmlOutputFlags flags)
         {
-            return Convert.ToBoolean((flags & XmlOutputFlags.IncludeProcessingInstructions) != 0);
+            return (flags & XmlOutputFlags.IncludeProcessingInstructions) != 0;
         }
 
         protected static bool ShouldIncludeLessonTokens(XmlOutputFlags flags)
         {
-            return Convert.ToBoolean((flags & XmlOutputFlags.IncludeLessonTokens) != 0);
+            return (flags & XmlOutputFlags.IncludeLessonTokens) != 0;
         }
     }
 }

@@ -425,17 +425,17 @@ namespace Talmezo.DB
 
         internal static void ReleaseADOObjects(OleDbConnection cnn)
         {
-            ReleaseADOObjects(cnn, (OleDbCommand)null, (OleDbDataReader)null);
+            ReleaseADOObjects(cnn, null, null);
         }
 
         internal static void ReleaseADOObjects(OleDbConnection cnn, OleDbCommand cmd)
         {
-            ReleaseADOObjects(cnn, cmd, (OleDbDataReader)null);
+            ReleaseADOObjects(cnn, cmd, null);
         }
 
         internal static void ReleaseADOObjects(OleDbCommand cmd)
         {
-            ReleaseADOObjects((OleDbConnection)null, cmd, (OleDbDataReader)null);
+            ReleaseADOObjects(null, cmd, null);
         }
 
         internal static void ReleaseADOObjects(OleDbConnection cnn, OleDbCommand cmd, OleDbDataReader rdr)

@@ -95,7 +95,7 @@ namespace Talmezo.DB
 				                           "parentID, indentLevel, sortPosition, lessonType, lessonProperties, lessonData, guideData) " +
 				                           "VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?)";
 			else
-				cmdString = cmdString = "INSERT INTO talmezoLessons (lessonID, lessonTitle, lessonIdentifier, " +
+				cmdString = "INSERT INTO talmezoLessons (lessonID, lessonTitle, lessonIdentifier, " +
 				                        "parentID, indentLevel, sortPosition, lessonType, lessonData, guideData) " +
 				                        "VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?)";
 

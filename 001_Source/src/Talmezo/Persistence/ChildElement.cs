@@ -76,8 +76,8 @@ namespace Talmezo.Persistence
                 throw new ArgumentException("Value is not a <ce> element");
 
 
-            ChildElement ceValue = new ChildElement((value as XmlElement).GetAttribute("name"));
-            ceValue.ElementType = (value as XmlElement).GetAttribute("type");
+            ChildElement ceValue = new ChildElement(value.GetAttribute("name"));
+            ceValue.ElementType = value.GetAttribute("type");
             foreach (XmlNode c in value.ChildNodes)
             {
                 if ((c is XmlElement))

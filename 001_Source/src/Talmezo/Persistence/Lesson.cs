@@ -188,8 +188,7 @@ namespace Talmezo.Persistence
         public virtual Lesson Duplicate()
         {
             //first do the essential clone:
-            Lesson origin = this;
-            Lesson clone = origin.Clone(Guid.NewGuid().ToString("D"), Guid.NewGuid().ToString("D"), true);
+            Lesson clone = this.Clone(Guid.NewGuid().ToString("D"), Guid.NewGuid().ToString("D"), true);
 
             //next create new SBIDs for storyboards, and keep the newly mapped one in our storage:
             Dictionary<string, string> translationTable = new Dictionary<string, string>();

@@ -127,7 +127,7 @@ namespace Talmezo.Persistence
         {
             LessonDescriptionCollection result = new LessonDescriptionCollection();
             foreach (LessonDescription lesson in this)
-                if (deep) result.Add((LessonDescription)lesson.Clone(lesson.LessonID));
+                if (deep) result.Add(lesson.Clone(lesson.LessonID));
                 else result.Add(lesson);
 
             return result;

@@ -1429,11 +1429,11 @@ namespace Talmezo.Persistence
             {
                 if (deep)
                 {
-                    clone.Add((Storyboard)sb.Clone(sb.SBID));
+                    clone.Add(sb.Clone(sb.SBID));
                 }
                 else
                 {
-                    clone.Add((Storyboard)sb);
+                    clone.Add(sb);
                 }
             }
             return clone;

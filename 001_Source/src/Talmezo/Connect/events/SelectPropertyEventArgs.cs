@@ -19,7 +19,7 @@ namespace Talmezo.Connect.events
 
             PropertyName = propertyName;
             Properties = ppc;
-            ChildElementName = !String.IsNullOrWhiteSpace(childElementName) ? childElementName : (child != null ? ((PersistedPropertiesCollection)child).Name : "");
+            ChildElementName = !String.IsNullOrWhiteSpace(childElementName) ? childElementName : (child != null ? child.Name : "");
             ChildElementID = !String.IsNullOrWhiteSpace(childElementID) ? childElementID : (child != null ? child.ID : "");
             MediaType = mediaType;
         }
