@@ -170,11 +170,11 @@ namespace Talmezo.Components.AssetPicker
 			deselected = false;
 
 			// move the dialog's owner off the host application's window
-			Win32WindowHandle max = ( hWndOwner == 0 ) ? null : new Win32WindowHandle( hWndOwner );
+			Win32WindowHandle owner = ( hWndOwner == 0 ) ? null : new Win32WindowHandle( hWndOwner );
 
 			ownerForm = new IFileOpenOwner();
 			ownerForm.hWndOwner = hWndOwner;
-			ownerForm.Show( max );
+			ownerForm.Show( owner );
 			ownerForm.Visible = false;
 
 			ownerDialog = new IFileOpenOwner();

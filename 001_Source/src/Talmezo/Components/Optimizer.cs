@@ -637,16 +637,16 @@ namespace Talmezo.Components
 				case "multiple-choice graphics":
 				case "matching text to text":
 				case "matching text to graphics":
-					string rt1 = sb.Properties.GetString("RemediationType", "").ToLower();
+					string remediationType = sb.Properties.GetString("RemediationType", "").ToLower();
 
 					switch(sb.SBType.ToLower())
 					{
 						case "multiple-choice text":
 						case "multiple-choice graphics":
-							if (rt1.ToLower().Contains("extended messages;"))
+							if (remediationType.ToLower().Contains("extended messages;"))
 							{
-								rt1 = rt1.Replace("extended messages;", "custom messages;");
-								sb.Properties.SetString("RemediationType", rt1, EncodingTypes.None);
+								remediationType = remediationType.Replace("extended messages;", "custom messages;");
+								sb.Properties.SetString("RemediationType", remediationType, EncodingTypes.None);
 								sb.Properties.Remove("RemedMessageCorrectIncomplete");
 								sb.Properties.Remove("RemedMessageSomeCorrect");
 								sb.Properties.Remove("RemedNarrationCorrectIncomplete");
@@ -655,10 +655,10 @@ namespace Talmezo.Components
 							break;
 						case "matching text to text":
 						case "matching text to graphics":
-							if (rt1.ToLower().Contains("per-response messages;"))
+							if (remediationType.ToLower().Contains("per-response messages;"))
 							{
-								rt1 = rt1.Replace("per-response messages;", "");
-								sb.Properties.SetString("RemediationType", rt1, EncodingTypes.None);
+								remediationType = remediationType.Replace("per-response messages;", "");
+								sb.Properties.SetString("RemediationType", remediationType, EncodingTypes.None);
 								sb.Properties.Remove("RemedMessageIncorrect1");
 								sb.Properties.Remove("RemedMessageIncorrect2");
 								sb.Properties.Remove("RemedMessageIncorrect3");
@@ -668,24 +668,24 @@ namespace Talmezo.Components
 							}
 							break;
 					}
-					if (!rt1.ToLower().Contains("extended messages;"))
+					if (!remediationType.ToLower().Contains("extended messages;"))
 					{
 						sb.Properties.Remove("RemedMessageCorrectIncomplete");
 						sb.Properties.Remove("RemedMessageSomeCorrect");
 						sb.Properties.Remove("RemedNarrationCorrectIncomplete");
 						sb.Properties.Remove("RemedNarrationSomeCorrect");
-						if (!rt1.Contains("custom messages;"))
+						if (!remediationType.Contains("custom messages;"))
 						{
 							sb.Properties.Remove("RemedMessageIncorrect");
 							sb.Properties.Remove("RemedNarrationIncorrect");
-							if (!rt1.Contains("per-response messages;"))
+							if (!remediationType.Contains("per-response messages;"))
 							{
 								sb.Properties.Remove("RemedMessageCorrect");
 								sb.Properties.Remove("RemedNarrationCorrect");
 							}
 						}
 					}
-					if (!rt1.ToLower().Contains("per-response messages;"))
+					if (!remediationType.ToLower().Contains("per-response messages;"))
 					{
 						sb.Properties.Remove("RemedMessageIncorrect1");
 						sb.Properties.Remove("RemedMessageIncorrect2");
@@ -694,7 +694,7 @@ namespace Talmezo.Components
 						sb.Properties.Remove("RemedNarrationIncorrect2");
 						sb.Properties.Remove("RemedNarrationIncorrect3");
 					}
-					if (! rt1.Contains("storyboard range;"))
+					if (! remediationType.Contains("storyboard range;"))
 					{
 						sb.Properties.Remove("RemediationRange");
 					}

@@ -357,13 +357,13 @@ namespace Talmezo.Connect
           } else {
             lessonId = LessonInfo.GetLessonIDFromMediaID(this.IDFromSegment(Url.Segments[2]));
           }
-          LessonInfo id3 = this.Data.Lessons[lessonId];
-          return id3.MediaPath;
+          LessonInfo lessonInfo = this.Data.Lessons[lessonId];
+          return lessonInfo.MediaPath;
         case FilesystemUrlTypes.ShellFile:
           string shellId = this.IDFromSegment(Url.Segments[1]);
-          foreach (string id2 in this.Data.RunningApplications.Keys) {
-            if (this.Data.RunningApplications[id2].ShellID == shellId) {
-              return this.Data.RunningApplications[id2].ShellPath;
+          foreach (string instanceId in this.Data.RunningApplications.Keys) {
+            if (this.Data.RunningApplications[instanceId].ShellID == shellId) {
+              return this.Data.RunningApplications[instanceId].ShellPath;
             }
           }
           return "";

@@ -408,11 +408,11 @@ namespace Talmezo.Connect
 			{
 				if (data.ConnectorDB != null)
 				{
-					var contentDB = new JObject();
-					contentDB.Add("datasource", data.ConnectorDB.ConnectorDataSource);
-					contentDB.Add("connectorcatalog", data.ConnectorDB.ConnectorCatalog);
-					contentDB.Add("valid", data.ConnectorDB.DatabaseValid);
-					result.Add("connectordb", contentDB);
+					var connectorDB = new JObject();
+					connectorDB.Add("datasource", data.ConnectorDB.ConnectorDataSource);
+					connectorDB.Add("connectorcatalog", data.ConnectorDB.ConnectorCatalog);
+					connectorDB.Add("valid", data.ConnectorDB.DatabaseValid);
+					result.Add("connectordb", connectorDB);
 				}
 			}
 

@@ -333,11 +333,11 @@ namespace Talmezo.DB
 
 		public bool HasProjectProperties(bool checkRecordCountOnly = false)
 		{
-			const String cmdString1 = "SELECT Count(*) AS ProjectPropsCount " +
+			const String cmdString = "SELECT Count(*) AS ProjectPropsCount " +
 				"FROM talmezoProjectProperties";
 
 			using (var dbc = Database.GetNewConnection())
-			using (var cmd = new OleDbCommand(cmdString1, dbc.Connection))
+			using (var cmd = new OleDbCommand(cmdString, dbc.Connection))
 			{
 				if ((int)cmd.ExecuteScalar() == 0)
 					return false;
@@ -352,10 +352,10 @@ namespace Talmezo.DB
 
 		public String GetProjectPropertiesXML()
 		{
-			const String cmdString1 = "SELECT propertyData FROM talmezoProjectProperties";
+			const String cmdString = "SELECT propertyData FROM talmezoProjectProperties";
 
 			using (var dbc = Database.GetNewConnection())
-			using (var cmd = new OleDbCommand(cmdString1, dbc.Connection))
+			using (var cmd = new OleDbCommand(cmdString, dbc.Connection))
 			using (var reader = cmd.ExecuteReader())
 			{
 				if (reader.HasRows)

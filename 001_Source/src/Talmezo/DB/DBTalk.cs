@@ -839,17 +839,17 @@ namespace Talmezo.DB
         /// </remarks>
         public void RemovePost(string postID)
         {
-            string sql = "DELETE FROM talkComments WHERE (postID = ?)";
-            string sql1 = "DELETE FROM talkPosts WHERE (postID = ?)";
+            string commentsSql = "DELETE FROM talkComments WHERE (postID = ?)";
+            string postSql = "DELETE FROM talkPosts WHERE (postID = ?)";
             using (BeltetraDbConnection cn = Database.GetNewConnection())
             {
                 OleDbConnection conn = cn.Connection;
-                using (OleDbCommand cmd = new OleDbCommand(sql, conn))
+                using (OleDbCommand cmd = new OleDbCommand(commentsSql, conn))
                 {
                     cmd.Parameters.Add("@postID", OleDbType.VarWChar, 50).Value = postID;
                     cmd.ExecuteNonQuery();
                 }
-                using (OleDbCommand cmd = new OleDbCommand(sql1, conn))
+                using (OleDbCommand cmd = new OleDbCommand(postSql, conn))
                 {
                     cmd.Parameters.Add("@postID", OleDbType.VarWChar, 50).Value = postID;
                     cmd.ExecuteNonQuery();
