@@ -363,21 +363,21 @@ namespace Talmezo.Components
                Tokens.SetInt("%LESSON_TYPE%", (int)Talmezo.Persistence.LessonTypes.Unknown, Talmezo.Persistence.EncodingTypes.None);
             }
 
-            Talmezo.Persistence.LessonDescription lesson = GetValidDescription(course, lessonID, "_current");
+            Talmezo.Persistence.LessonDescription lesson = GetValidDescription(course, lessonID, Talmezo.Persistence.RelativeLocations.Current);
             Tokens.SetString("%LESSON_ID%", lessonID, Talmezo.Persistence.EncodingTypes.None);
             Tokens.SetString("%LESSON_TITLE%", lesson.Title, Talmezo.Persistence.EncodingTypes.None);
             Tokens.SetString("%LESSON_IDENTIFIER%", lesson.Identifier, Talmezo.Persistence.EncodingTypes.None);
             Tokens.SetString("%LESSON_TITLE_FILENAME%", SafeFilename(lesson.Title), Talmezo.Persistence.EncodingTypes.None);
             Tokens.SetString("%LESSON_IDENTIFIER_FILENAME%", SafeFilename(lesson.Identifier), Talmezo.Persistence.EncodingTypes.None);
 
-            Talmezo.Persistence.LessonDescription parent = GetValidDescription(course, lessonID, "_parent");
+            Talmezo.Persistence.LessonDescription parent = GetValidDescription(course, lessonID, Talmezo.Persistence.RelativeLocations.Parent);
             Tokens.SetString("%PARENT_ID%", parent.LessonID, Talmezo.Persistence.EncodingTypes.None);
             Tokens.SetString("%PARENT_TITLE%", parent.Title, Talmezo.Persistence.EncodingTypes.None);
             Tokens.SetString("%PARENT_IDENTIFIER%", parent.Identifier, Talmezo.Persistence.EncodingTypes.None);
             Tokens.SetString("%PARENT_TITLE_FILENAME%", SafeFilename(parent.Title), Talmezo.Persistence.EncodingTypes.None);
             Tokens.SetString("%PARENT_IDENTIFIER_FILENAME%", SafeFilename(parent.Identifier), Talmezo.Persistence.EncodingTypes.None);
 
-            Talmezo.Persistence.LessonDescription top = GetValidDescription(course, lessonID, "_topAncestor");
+            Talmezo.Persistence.LessonDescription top = GetValidDescription(course, lessonID, Talmezo.Persistence.RelativeLocations.TopAncestor);
             Tokens.SetString("%TOP_ID%", top.LessonID, Talmezo.Persistence.EncodingTypes.None);
             Tokens.SetString("%TOP_TITLE%", top.Title, Talmezo.Persistence.EncodingTypes.None);
             Tokens.SetString("%TOP_IDENTIFIER%", top.Identifier, Talmezo.Persistence.EncodingTypes.None);
@@ -453,7 +453,7 @@ namespace Talmezo.Components
         /// <returns>LessonDescription corresponding to the relative location from the lessonID, if such a LessonDescription exists in the course.  Otherwise, an empty LessonDescription.</returns>
         protected Talmezo.Persistence.LessonDescription GetValidDescription(Talmezo.Persistence.CourseDescription course, string lessonID, string relativeLocation)
         {
-            if (relativeLocation == "_current")
+            if (relativeLocation == Talmezo.Persistence.RelativeLocations.Current)
             {
                 try
                 {

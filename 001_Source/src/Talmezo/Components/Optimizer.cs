@@ -1238,7 +1238,7 @@ namespace Talmezo.Components
 				if(field.ElementType == "FieldDefinition" &&
 				   field.GetString("PropertyName", "").ToLower() == propertyName.ToLower())
 				{
-					return (CommandFieldTypes)field.GetInt("PropertyType", 0);
+					return (CommandFieldTypes)field.GetInt("PropertyType", (int)CommandFieldTypes.Unknown);
 				}
 			}
 			

@@ -62,14 +62,14 @@ namespace Talmezo.Connect
       }
 
       this.Index = index;
-      this.ApplicationType = (AppTypes) ppcAppInfo.GetInt("ApplicationType", 0);
+      this.ApplicationType = (AppTypes) ppcAppInfo.GetInt("ApplicationType", (int)AppTypes.Unknown);
       if(this.ApplicationType == AppTypes.Executable) {
         this.KeepApplicationOpen = ppcAppInfo.GetBoolean("KeepAppOpen", false);
       } else {
         this.KeepApplicationOpen = false;
       }
 
-      this.ShowIn = (ShowTypes) ppcAppInfo.GetInt("ShowIn", 0);
+      this.ShowIn = (ShowTypes) ppcAppInfo.GetInt("ShowIn", (int)ShowTypes.Unknown);
       this.Caption = ppcAppInfo.GetString("Caption", $"Application {index}");
       this.ApplicationFilename = ppcAppInfo.GetString("ApplicationFilename", "");
       this.PreviewFilename = ppcAppInfo.GetString("PreviewFilename", "");
