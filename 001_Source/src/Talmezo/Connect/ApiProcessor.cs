@@ -53,17 +53,17 @@ namespace Talmezo.Connect
           {
           JObject output = GetJsonFunction(request).Invoke(request);
           response.ContentType = "application/json";
-          byte[] xmlData = System.Text.Encoding.UTF8.GetBytes(output.ToString());
-          response.ContentLength64 = xmlData.Length;
-          response.OutputStream.Write(xmlData, 0, xmlData.Length);
+          byte[] jsonData = System.Text.Encoding.UTF8.GetBytes(output.ToString());
+          response.ContentLength64 = jsonData.Length;
+          response.OutputStream.Write(jsonData, 0, jsonData.Length);
           }
         else if (GetStringFunction(request) != null)
           {
           string output = GetStringFunction(request).Invoke(request);
           response.ContentType = "text/plain";
-          byte[] xmlData = System.Text.Encoding.UTF8.GetBytes(output);
-          response.ContentLength64 = xmlData.Length;
-          response.OutputStream.Write(xmlData, 0, xmlData.Length);
+          byte[] textData = System.Text.Encoding.UTF8.GetBytes(output);
+          response.ContentLength64 = textData.Length;
+          response.OutputStream.Write(textData, 0, textData.Length);
           }
         else if (GetVoidFunction(request) != null)
           {
