@@ -53,11 +53,11 @@ namespace Talmezo.Tests
                     host.StandardInput.WriteLine("quit");
                     Assert.True(host.WaitForExit(10000));
 
-                    Assert.Single(Directory.GetFiles(trace, "connect-*.tsv"));
-                    Assert.StartsWith("timestamp\tsequence", log());
-                    Assert.Contains("\tsubscribe_added\t", log());
-                    Assert.Contains("\tnotification\t", log());
-                    Assert.Contains("lessonupdated", log());
+                    string written = File.ReadAllText(Directory.GetFiles(trace, "connect-*.tsv").Single());
+                    Assert.StartsWith("timestamp\tsequence", written);
+                    Assert.Contains("\tsubscribe_added\t", written);
+                    Assert.Contains("\tnotification\t", written);
+                    Assert.Contains("lessonupdated", written);
                 }
             }
         }
