@@ -164,6 +164,8 @@ namespace Talmezo.Tests
             Assert.Equal("", AssetPicker.GetAssetFilename("/data/media", ""));
             Assert.True(AssetPicker.IsMediaPathItem(@"C:\Media", "c:/MEDIA/sub"));
             Assert.False(AssetPicker.IsMediaPathItem("/data/media", "/data"));
+            Assert.False(AssetPicker.IsMediaPathItem("/data/media", "/data/media2/a.png"));
+            Assert.True(AssetPicker.IsMediaPathItem("/data/media/", "/data/media"));
             Assert.False(AssetPicker.IsMediaPathItem("", "/data/media"));
         }
 

@@ -81,8 +81,10 @@ namespace Talmezo.Components.AssetPicker
 			if ( IsIFileDialogSupported() )
 			{
 				// ok, use the new Vista-style file picker
-				IFileOpenPicker picker = new IFileOpenPicker();
-				return picker.SelectAsset( description, mediaRoot, mediaFilters, filesMustExist, filename, hWndOwner );
+				using( IFileOpenPicker picker = new IFileOpenPicker() )
+				{
+					return picker.SelectAsset( description, mediaRoot, mediaFilters, filesMustExist, filename, hWndOwner );
+				}
 			}
 			else
 			{
@@ -161,6 +163,12 @@ namespace Talmezo.Components.AssetPicker
 
 			// switch the backslashes for forward slashes
 			item = item.Replace( "\\", "/" );
+
+			// test to be sure both end with a slash, so that a sibling folder with a longer name is not taken in
+			if( !mediaPath.EndsWith( "/" ) )
+				mediaPath += "/";
+			if( !item.EndsWith( "/" ) )
+				item += "/";
 
 			// OK, now check to remove the media path
 			return item.StartsWith( mediaPath, StringComparison.CurrentCultureIgnoreCase );

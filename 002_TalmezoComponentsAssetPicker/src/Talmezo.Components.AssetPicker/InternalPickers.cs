@@ -181,6 +181,7 @@ namespace Talmezo.Components.AssetPicker
 			ownerDialog.ofd = ofd;
 			ownerDialog.hWndOwner = hWndOwner;
 			DialogResult result = ownerDialog.ShowDialog( ownerForm );
+			ownerDialog.Dispose();
 			ownerDialog = null;
 
 
@@ -281,7 +282,7 @@ namespace Talmezo.Components.AssetPicker
 		{
 			if( !this.disposed )
 			{
-				if( disposing )
+				if( disposing && ofd != null )
 				{
 					ofd.FileOk -= new CancelEventHandler( OnFileOK );
 					ofd.FolderChanging -= new EventHandler<CommonFileDialogFolderChangeEventArgs>( OnFolderChanging );
