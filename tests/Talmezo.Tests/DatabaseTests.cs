@@ -53,6 +53,7 @@ namespace Talmezo.Tests
             Assert.Equal("Catalog One", db.Title);
             Assert.Equal(1, db.DBId);
             Assert.Equal(DatabaseAccessRights.ReadWrite, db.AccessRights);
+            Assert.Contains("Password=\"c;p\";", db.ConnectionString);
             Assert.Equal(DatabaseAccessRights.Superuser, new SQLContentDatabase(connector, "cat1", "boss", "").AccessRights);
             Assert.Equal(DatabaseAccessRights.ReadOnly, new SQLContentDatabase(connector, "cat1", "rita", "").AccessRights);
             Assert.Equal(DatabaseAccessRights.None, new SQLContentDatabase(connector, "cat1", "nobody", "").AccessRights);
@@ -205,6 +206,26 @@ namespace Talmezo.Tests
             Lesson untitled = TestDatabase.NewLesson("Untitled", "");
             db.Lessons.Add(untitled);
             Assert.Equal("Untitled_001", new IdentifierGenerator(untitled.LessonID, db).GetNextIdentifier(null));
+        }
+
+        [Fact]
+        public void MetadataAndExportPathsAreDetokenized()
+        {
+            var db = test.Open();
+            Lesson lesson = TestDatabase.NewLesson("Intro", "INTRO");
+            lesson.Properties.SetString("Meta_Keywords", "Q&A;<intro>");
+            db.Lessons.Add(lesson);
+            Lesson plain = TestDatabase.NewLesson("Plain", "PLAIN");
+            db.Lessons.Add(plain);
+
+            Assert.Equal("<keyword><string>Q&amp;A</string></keyword><keyword><string>&lt;intro&gt;</string></keyword>",
+                new Detokenizer(lesson.LessonID, db).DetokenizeMetadata("%METADATA_KEYWORDS%"));
+            Assert.Equal("", new Detokenizer(plain.LessonID, db).DetokenizeMetadata("%METADATA_KEYWORDS%"));
+
+            var detokenizer = new Detokenizer(lesson.LessonID, db);
+            detokenizer.AddExportTokens("/src/%package_root_path%", "/out/%SHELL_SOURCE_PATH%", "data", "media", "shell", "lesson.xml",
+                "manifest.xml", "metadata.xml", "/extra", "extra", "lesson.zip");
+            Assert.Equal("/src/", detokenizer.Tokens.GetString("%SHELL_SOURCE_PATH%", ""));
         }
     }
 }

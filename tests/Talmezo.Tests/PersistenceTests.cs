@@ -80,6 +80,56 @@ namespace Talmezo.Tests
             Assert.Equal(2, back.Maps.Length);
             Assert.Equal(4, back.Maps.DefaultMap.Length);
             Assert.True(back.Maps[1].Contains("sb3"));
+
+            // storyboards without an sbid: the last one stands
+            Lesson unnamed = Lesson.FromXml(xml.Replace("sbid=\"sb2\"", "").Replace("sbid=\"sb3\"", ""));
+            Assert.Equal(2, unnamed.Storyboards.Length);
+
+            // text read as it stands when line endings are not to be fixed
+            XmlElement asset = new XmlDocument().CreateElement("asset");
+            asset.AppendChild(asset.OwnerDocument.CreateElement("description")).InnerText = "one\r\ntwo";
+            Assert.Equal("one\r\ntwo", GenericMethods.GetChildElementInnerText(asset, "description", "", false));
+        }
+
+        [Fact]
+        public void EncodingFollowsTheCallersChoiceAndTheBias()
+        {
+            var descriptions = new LessonDescriptionCollection();
+            var description = new LessonDescription("A", "A", "A", LessonTypes.Lesson);
+            description.Properties.SetString("secret", "plain", EncodingTypes.Base64);
+            descriptions.Add(description);
+            Assert.Contains("<encProp>", descriptions.ToXmlString(true));
+            Assert.DoesNotContain("<encProp>", descriptions.ToXmlString(false));
+
+            PersistedPropertiesCollection.EncodingBias = EncodingBiasTypes.CodePage1252;
+            try
+            {
+                var props = new PersistedPropertiesCollection("properties");
+                props.SetString("latin", "café", EncodingTypes.Base64);
+                string xml = props.ToXmlString(true);
+                Assert.DoesNotContain("utf8", xml);
+                Assert.Equal("café", PersistedPropertiesCollection.FromXml(xml).GetString("latin", ""));
+            }
+            finally
+            {
+                PersistedPropertiesCollection.EncodingBias = EncodingBiasTypes.UTF8;
+            }
+        }
+
+        [Fact]
+        public void ChildElementsStayAtTheEndsOfTheirCollection()
+        {
+            var children = new ChildElementCollection("children");
+            var first = new ChildElement("button", "first");
+            var last = new ChildElement("button", "last");
+            children.Add(first);
+            children.Add(last);
+
+            children.MovePrevious(first);
+            children.MoveNext(last);
+            Assert.Equal(new[] { first, last }, children);
+            children.MoveNext(first);
+            Assert.Equal(new[] { last, first }, children);
         }
 
         [Fact]

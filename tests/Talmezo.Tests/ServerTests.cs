@@ -412,6 +412,7 @@ namespace Talmezo.Tests
             Assert.Equal("changed", (string)Http("/updatepost", post.ToString()).Json["text"]);
             Assert.Equal(409, Http("/updatepost", post.ToString()).Status); // its revision is stale now
             Assert.Equal(404, Http("/updatepost", "{\"postid\":\"unknown\"}").Status);
+            Assert.Contains("was not found", Assert.Throws<Exception>(() => db.Talk.SavePost("unknown", "app1", L, "sb1", "text")).Message);
 
             Assert.Equal(200, Http($"/deletepost?postid={postid}").Status);
             Assert.Equal(404, Http($"/getpost?postid={postid}").Status);
@@ -430,6 +431,7 @@ namespace Talmezo.Tests
             Assert.Equal(404, Http("/getcomments?postid=unknown").Status);
             Assert.Equal(404, Http("/addcomment", "{\"postid\":\"unknown\",\"text\":\"x\"}").Status);
             Assert.Equal(400, Http("/addcomment", "").Status);
+            Assert.Equal("POST data cannot be empty.", Http("/addcomment", "").Description);
 
             comment["text"] = "edited";
             Assert.Equal("edited", (string)Http("/updatecomment", comment.ToString()).Json["text"]);
@@ -453,6 +455,7 @@ namespace Talmezo.Tests
             Assert.Equal("bytes 10-19/100", part.Headers["Content-Range"]);
             Assert.Equal(10, part.Body.Length);
             Assert.Equal(416, Http(root + "clip.mp3", rangeFrom: 500, rangeTo: 600).Status);
+            Assert.Contains("Content-Range: bytes 90-99/100", Raw($"GET {root}clip.mp3 HTTP/1.1\r\nHost: localhost\r\nRange: bytes=-10\r\n"));
             Assert.Equal(200, Http(root + "clip.mp3").Status);
 
             Reply zipped = Http(root + "app.js.gz");
@@ -462,14 +465,20 @@ namespace Talmezo.Tests
             Assert.Equal(404, Http(root + "missing.txt").Status);
 
             // a path that climbs out of the media folder, sent as it is
+            string response = Raw($"GET /media-{L}/%2e%2e/secret.txt HTTP/1.1\r\nHost: localhost\r\n");
+            Assert.StartsWith("HTTP/1.1 404", response);
+            Assert.DoesNotContain("secret", response.Substring(response.IndexOf("\r\n\r\n")));
+        }
+
+        /// <summary> Sends a request as it is written (its last header line ends it) and returns the whole response. </summary>
+        private string Raw(string request)
+        {
             using (var client = new TcpClient("localhost", server.Port))
             using (var stream = client.GetStream())
             {
-                byte[] request = Encoding.ASCII.GetBytes($"GET /media-{L}/%2e%2e/secret.txt HTTP/1.1\r\nHost: localhost\r\nConnection: close\r\n\r\n");
-                stream.Write(request, 0, request.Length);
-                string response = new StreamReader(stream).ReadToEnd();
-                Assert.StartsWith("HTTP/1.1 404", response);
-                Assert.DoesNotContain("secret", response.Substring(response.IndexOf("\r\n\r\n")));
+                byte[] data = Encoding.ASCII.GetBytes(request + "Connection: close\r\n\r\n");
+                stream.Write(data, 0, data.Length);
+                return new StreamReader(stream).ReadToEnd();
             }
         }
     }

@@ -25,7 +25,7 @@ namespace Talmezo.Tests
 
         private class DroppedStream : MemoryStream
         {
-            public override void Write(byte[] buffer, int offset, int count) { throw new IOException("connection dropped"); }
+            public override void Write(byte[] buffer, int offset, int count) { throw new IOException("соединение разорвано"); }
         }
 
         [Fact]
@@ -36,6 +36,15 @@ namespace Talmezo.Tests
             subscriber.Notify("lessonupdated");
             Assert.False(subscriber.IsActive);
             Assert.False(stream.CanRead);
+        }
+
+        [Fact]
+        public void AFailedWriteBeforeTheHeadersReportsItsMessage()
+        {
+            var response = new Response { Stream = new DroppedStream() };
+            new Subscriber(response).Notify("lessonupdated");
+            Assert.Equal("An exception occurred. соединение разорвано", response.StatusDescription);
+            Assert.Equal("соединение\tразорвано", HttpListenerProcessorResponse.StripControlChars("соединение\t\r\nразорвано"));
         }
 
         [Fact]

@@ -36,7 +36,7 @@ namespace Talmezo.Tests
         {
             TestDatabase.CreateFromSchema(Support.GetSQLServerConnectionString(Folder, "cat1", "u", "p"), Path.Combine(Folder, "cat1.db"), "content.sql");
             TestDatabase.CreateFromSchema(Support.GetSQLServerConnectionString(Folder, "connector", "u", "p"), Path.Combine(Folder, "connector.db"), "connector.sql",
-                "INSERT INTO talmezoDBList (dbCatalogName, username, password, dbTitle) VALUES ('cat1', 'cu', 'cp', 'Catalog One');" +
+                "INSERT INTO talmezoDBList (dbCatalogName, username, password, dbTitle) VALUES ('cat1', 'cu', 'c;p', 'Catalog One');" +
                 "INSERT INTO talmezoDBUsers (username, superUser) VALUES ('boss', 1), ('ann', 0), ('rob', 0), ('rita', 0), ('nobody', 0);" +
                 "INSERT INTO talmezoDBUserRights (userID, dbID, rights) VALUES (2, 1, 1), (3, 1, 0), (4, 1, 2);");
             return new SQLConnectorDatabase(Folder, "connector", "user", "password");

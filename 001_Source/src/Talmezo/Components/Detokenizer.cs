@@ -142,11 +142,11 @@ namespace Talmezo.Components
 				}
 				else if (token.ContainsIgnoreCase("%METADATA_KEYWORDS%"))
 				{
-					string[] keywords = Tokens.GetString(token, "").Split(';');
+					string[] keywords = Tokens.GetString(token, "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 					string keywordElements = string.Empty;
 					foreach(string keyword in keywords)
 					{
-						keywordElements += string.Format("<keyword><string>{0}</string></keyword>",keyword);
+						keywordElements += string.Format("<keyword><string>{0}</string></keyword>",System.Security.SecurityElement.Escape(keyword));
 					}
 					source = source.ReplaceIgnoreCase(token, keywordElements);
 				}
@@ -507,7 +507,7 @@ namespace Talmezo.Components
 
         protected string RemoveCircularReference(string primaryItem, string primaryToken, string secondaryItem, string secondaryToken)
         {
-            if (primaryItem.Contains(secondaryToken) && secondaryItem.ContainsIgnoreCase(primaryToken))
+            if (primaryItem.ContainsIgnoreCase(secondaryToken) && secondaryItem.ContainsIgnoreCase(primaryToken))
             {
                 return primaryItem.ReplaceIgnoreCase(secondaryToken, "");
             }

@@ -134,6 +134,11 @@ namespace Talmezo.Connect
         }
 
         string[] rangeParts = rangeHeader.Substring("bytes=".Length).Trim().Split('-');
+        long suffixLength;
+        if (rangeParts.Length == 2 && string.IsNullOrWhiteSpace(rangeParts[0]) && long.TryParse(rangeParts[1], out suffixLength) && suffixLength > 0) {
+          //a suffix range asks for the last bytes of the file
+          rangeParts = new[] { Math.Max(0, totalLength - suffixLength).ToString(), "" };
+        }
         if (rangeParts.Length != 2 || string.IsNullOrWhiteSpace(rangeParts[0])) {
           response.StatusCode = 416;
           response.StatusDescription = "Requested Range Not Satisfiable";
@@ -325,8 +330,7 @@ namespace Talmezo.Connect
 
       //get the trailing portion, after the media id
       string relativeFilename = this.GetRelativeFilename(Url, urlType);
-			relativeFilename = Uri.UnescapeDataString(relativeFilename ?? "");
-			relativeFilename = relativeFilename.Replace('/', Path.DirectorySeparatorChar);
+			relativeFilename = (relativeFilename ?? "").Replace('/', Path.DirectorySeparatorChar);
 
       string baseFullPath = Path.GetFullPath(shellPath);
       string resolvedPath = Path.GetFullPath(Path.Combine(baseFullPath, relativeFilename));

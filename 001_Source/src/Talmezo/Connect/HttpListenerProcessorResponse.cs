@@ -75,12 +75,12 @@ namespace Talmezo.Connect
                 {
                     if( (ch == '\t') )
                     {
-                        result.Append(ch);
+                        result.Append(message[i]);
                     }
                 }
                 else if(ch != 127)
                 {
-                    result.Append(ch);
+                    result.Append(message[i]);
                 }
             }
 

@@ -122,6 +122,10 @@ namespace Talmezo.Connect
 						}
 					}
 				}
+				catch (ResponderException)
+				{
+					throw;
+				}
 				catch
 				{
 					if (throwExceptions)

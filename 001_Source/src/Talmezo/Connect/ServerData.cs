@@ -117,9 +117,7 @@ namespace Talmezo.Connect
         return this.Lessons[lessonID];
       } else {
         var info = new LessonInfo(lessonID, this);
-        this.Lessons.TryAdd(lessonID, info);
-
-        return info;
+        return this.Lessons.GetOrAdd(lessonID, info);
       }
     }
 
@@ -232,7 +230,7 @@ namespace Talmezo.Connect
         char c = (char)(255 & message[i]);
         if (c > 31 || c == '\t') { // Ignore control characters
           if (c != 127) {	// Ignore DEL
-            sb.Append(c);
+            sb.Append(message[i]);
           }
         }
       }

@@ -24,9 +24,9 @@ namespace Talmezo.DB
             if (string.IsNullOrEmpty(filename))
             { return ""; }
             if (Environment.Is64BitProcess)
-            { return MDB_CONNECTION_64.Replace("##DATABASE_NAME##", filename); }
+            { return MDB_CONNECTION_64.Replace("##DATABASE_NAME##", ConnectionStringValue(filename)); }
             else
-            { return MDB_CONNECTION_32.Replace("##DATABASE_NAME##", filename); }
+            { return MDB_CONNECTION_32.Replace("##DATABASE_NAME##", ConnectionStringValue(filename)); }
         }
 
         internal static string GetMDBTitle(string filename)
@@ -41,11 +41,22 @@ namespace Talmezo.DB
             if (string.IsNullOrEmpty(catalog))
             { return ""; }
 
-            sb.Replace("##DATA_SOURCE##", dataSource);
-            sb.Replace("##CATALOG##", catalog);
-            sb.Replace("##USER_ID##", userID);
-            sb.Replace("##PASSWORD##", password);
+            sb.Replace("##DATA_SOURCE##", ConnectionStringValue(dataSource));
+            sb.Replace("##CATALOG##", ConnectionStringValue(catalog));
+            sb.Replace("##USER_ID##", ConnectionStringValue(userID));
+            sb.Replace("##PASSWORD##", ConnectionStringValue(password));
             return sb.ToString();
+        }
+
+        /// <summary>
+        /// Quotes a connection string value as the connection string rules ask, so that a separator or quote within it
+        /// stays part of the value.
+        /// </summary>
+        private static string ConnectionStringValue(string value)
+        {
+            StringBuilder pair = new StringBuilder();
+            System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(pair, "Value", value ?? "");
+            return pair.ToString().Substring("Value=".Length);
         }
 
         internal static Exception CanOpenConnection(string connectionString)

@@ -610,7 +610,12 @@ namespace Talmezo.DB
                 using (OleDbCommand cmd = new OleDbCommand("SELECT status FROM talkPosts WHERE (postID = ?)", conn))
                 {
                     cmd.Parameters.Add("@postID", OleDbType.VarWChar, 50).Value = postID;
-                    return (int)cmd.ExecuteScalar();
+                    object status = cmd.ExecuteScalar();
+                    if (status == null)
+                    {
+                        throw new Exception(string.Format("Talk post '{0}' was not found in the database.", postID));
+                    }
+                    return (int)status;
                 }
             }
         }

@@ -36,7 +36,7 @@ namespace Talmezo.Persistence
         /// </summary>
         public virtual void MovePrevious(ChildElement ce)
         {
-            MoveTo(ce, IndexOf(ce) - 1);
+            MoveTo(ce, Math.Max(IndexOf(ce) - 1, 0));
 
         }
 
@@ -45,7 +45,7 @@ namespace Talmezo.Persistence
         /// </summary>
         public virtual void MoveNext(ChildElement ce)
         {
-            MoveTo(ce, IndexOf(ce) + 1);
+            MoveTo(ce, Math.Min(IndexOf(ce) + 1, Length - 1));
         }
 
         /// <summary>

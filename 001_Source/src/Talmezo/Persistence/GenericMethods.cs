@@ -77,7 +77,7 @@ namespace Talmezo.Persistence
             XmlElement child = GetChildElement(parent, nodeName);
             if (child == null) return defaultValue;
 
-            string value = SafeString(child.InnerText.Replace("\n", "\r\n"));
+            string value = SafeString(child.InnerText);
             if (fixLineEndings) value = FixLineEndings(value);
             return value;
         }

@@ -224,7 +224,7 @@ namespace Talmezo.Persistence
             if (!String.IsNullOrEmpty(Classification)) result.SetAttribute("classification", Classification);
 
             //properties
-            result.AppendChild(props.ToXml (document, true));
+            result.AppendChild(props.ToXml (document, useEncodingValues));
 
             return result;
         }

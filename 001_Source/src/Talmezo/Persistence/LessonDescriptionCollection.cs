@@ -247,7 +247,7 @@ namespace Talmezo.Persistence
 
             //lesson descriptions
             foreach (LessonDescription lesson in descriptions.Values)
-                result.AppendChild(lesson.ToXml(document));
+                result.AppendChild(lesson.ToXml(document, false, useEncodingValues));
 
             return result;
         }

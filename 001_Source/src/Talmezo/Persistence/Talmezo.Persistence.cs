@@ -117,7 +117,9 @@ namespace Talmezo.Persistence
                 }
                 else
                 {
-                    valueString = System.Text.Encoding.Default.GetString(System.Convert.FromBase64String(valueString));
+                    // with the 1252 bias, decode with the code page it writes with
+                    System.Text.Encoding codePage = (PersistedPropertiesCollection.EncodingBias == EncodingBiasTypes.CodePage1252) ? System.Text.Encoding.GetEncoding(1252) : System.Text.Encoding.Default;
+                    valueString = codePage.GetString(System.Convert.FromBase64String(valueString));
                 }
 
                 XmlDocument encPropDoc = new XmlDocument();
@@ -1332,7 +1334,7 @@ namespace Talmezo.Persistence
 
             if (this.Contains(sb))
             {
-                this.Remove(sb);
+                this.storyboards.Remove(sb.SBID);
             }
             this.storyboards.Add(sb.SBID, sb);
         }
